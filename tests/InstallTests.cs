@@ -32,8 +32,9 @@ namespace inserterDb.Tests
             try
             {
                 Program.Main(new[] { dir });
-                Assert.DoesNotContain("%BaseDir%", File.ReadAllText(dir + "MySQL Server 5.5/my.ini"));
-                Assert.Contains("datadir=\"" + dir + "MySQL Server 5.5/data/\"", File.ReadAllText(dir + "MySQL Server 5.5/my.ini"));
+                string ini = File.ReadAllText(dir + "MySQL Server 5.5/my.ini");
+                Assert.DoesNotContain("%BaseDir%", ini);
+                Assert.Contains("datadir=\"" + dir + "MySQL Server 5.5/data/\"", ini);
                 if (script == null)
                 {
                     using (MySqlConnection conn = new MySqlConnection(Server + "Database=yourDB;"))
