@@ -13,7 +13,7 @@ namespace inserterDb.Tests
     /// </summary>
     public class InstallTests
     {
-        const string Server = "Data Source=localhost;Port=3307;User Id=root;Password=;";
+        const string Server = "Data Source=localhost;Port=3307;User Id=root;Password=;Pooling=false;";
 
         static string[] Install(string script)
         {
