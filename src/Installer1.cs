@@ -191,6 +191,9 @@ namespace inserterDb{
                 {
                     if (process.Start())//开始进程
                     {
+                        // Output is read to its end before the wait, so a command that writes more
+                        // than the pipe holds does not block.
+                        output = process.StandardOutput.ReadToEnd();//读取进程的输出
                         if (seconds == 0)
                         {
                             process.WaitForExit();//这里无限等待进程结束
@@ -199,9 +202,6 @@ namespace inserterDb{
                         {
                             process.WaitForExit(seconds); //等待进程结束，等待时间为指定的毫秒
                         }
-                        // Output is read only after the wait returns, so it holds everything the
-                        // command wrote to stdout.
-                        output = process.StandardOutput.ReadToEnd();//读取进程的输出
                     }
                 }
                 catch
@@ -239,6 +239,7 @@ namespace inserterDb{
                 {
                     if (process.Start())//开始进程
                     {
+                        output = process.StandardOutput.ReadToEnd();//读取进程的输出
                         if (seconds == 0)
                         {
                             process.WaitForExit();//这里无限等待进程结束
@@ -247,7 +248,6 @@ namespace inserterDb{
                         {
                             process.WaitForExit(seconds); //等待进程结束，等待时间为指定的毫秒
                         }
-                        output = process.StandardOutput.ReadToEnd();//读取进程的输出
                     }
                 }
                 catch(Exception e)
