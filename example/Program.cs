@@ -6,7 +6,8 @@ namespace inserterDb
 {
     /// <summary>
     /// Does the setup host's part: hands Installer1 the install folder, ending with a separator,
-    /// as targetdir, and runs Install.
+    /// as targetdir, and the root password, where one is given after it, as password, and runs
+    /// Install.
     /// </summary>
     public static class Program
     {
@@ -15,6 +16,10 @@ namespace inserterDb
             Installer1 installer = new Installer1();
             installer.Context = new InstallContext();
             installer.Context.Parameters["targetdir"] = Path.GetFullPath(args[0]).TrimEnd('/') + "/";
+            if (args.Length > 1)
+            {
+                installer.Context.Parameters["password"] = args[1];
+            }
             installer.Install(new Hashtable());
         }
     }

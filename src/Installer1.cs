@@ -86,12 +86,13 @@ namespace inserterDb{
             #region 连接数据库
             
             // No database is named here because the database does not exist yet; this only checks
-            // that the server answers as root with an empty password.
+            // that the server answers as root, with the password the setup passes as the password
+            // parameter (empty when it passes none, as the bundled server's root has).
             string conn_str = "Data Source=" + "'" + "localhost" + "'" + ";" +        // 数据源地址
                               "Port=" + "'" + "3307" + "'" + ";" +               // 端口号
                               "Database=" + "'" + "" + "'" + ";" +     // 数据库名或者服务名
                               "User Id=" + "'" + "root" + "'" + ";" +                 // 账号名称
-                              "Password=" + "'" + "" + "'" + ";";
+                              "Password=" + "'" + this.Context.Parameters["password"] + "'" + ";";
             MySqlConnection connect = new MySqlConnection(conn_str);
             try
             {
@@ -116,14 +117,14 @@ namespace inserterDb{
                               "Port=" + "'" + "3307" + "'" + ";" +               // 端口号
                               "Database=" + "'" + "{0}" + "'" + ";" +     // 数据库名或者服务名
                               "User Id=" + "'" + "root" + "'" + ";" +                 // 账号名称
-                              "Password=" + "'" + "" + "'" + ";";
+                              "Password=" + "'" + "{1}" + "'" + ";";
 
             // The {0} slot is filled with an empty string so the script runs without a default
-            // database; the script itself creates the database.
-            MySqlConnection connect = new MySqlConnection(string.Format(conn_str, ""));
+            // database; the script itself creates the database. {1} takes the password, as above.
+            MySqlConnection connect = new MySqlConnection(string.Format(conn_str, "", this.Context.Parameters["password"]));
            FileInfo file = new FileInfo(Path_basedir +"\\DBInit\\yourDB.sql");
-            // The reader opened here is never explicitly closed.
-            string script = file.OpenText().ReadToEnd();//sql文件结构
+            string script;
+            using (StreamReader reader = file.OpenText()) { script = reader.ReadToEnd(); }//sql文件结构
             try{
                 MySqlScript myscript = new MySqlScript(connect);
                 myscript.Query = script;
@@ -131,19 +132,21 @@ namespace inserterDb{
                 Log("数据库初始化完成！");
 
                 // The name yourDB must match the database the script creates.
-                MySqlConnection conn = new MySqlConnection(string.Format(conn_str, "yourDB"));
-                conn.Open();
-                // The count result is ignored; the query only proves the table t_image exists, and
-                // any failure falls into the catch below.
-                MySqlCommand mysqlCommand = new MySqlCommand("select count(*) from t_image", conn);
-                mysqlCommand.ExecuteScalar();
-                conn.Close();
+                using (MySqlConnection conn = new MySqlConnection(string.Format(conn_str, "yourDB", this.Context.Parameters["password"]))) {
+                    conn.Open();
+                    // The count result is ignored; the query only proves the table t_image exists, and
+                    // any failure falls into the catch below.
+                    MySqlCommand mysqlCommand = new MySqlCommand("select count(*) from t_image", conn);
+                    mysqlCommand.ExecuteScalar();
+                    conn.Close();
+                }
                 Log("数据库创建OK！");
             }
             catch (Exception e){
-                // Script or check failures are logged instead of thrown, so Install still logs
-                // success.
+                // Script or check failures are logged and thrown on, so Install fails without
+                // logging success.
                 Log("数据库创建失败！"+e.Message);
+                throw;
             }
         }
         /// <summary>

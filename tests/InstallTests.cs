@@ -15,7 +15,7 @@ namespace inserterDb.Tests
     {
         const string Server = "Data Source=localhost;Port=3307;User Id=root;Password=;Pooling=false;";
 
-        static string[] Install(string script)
+        static string[] Install(string script, params string[] arguments)
         {
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + "/";
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*", SearchOption.AllDirectories)
@@ -31,19 +31,26 @@ namespace inserterDb.Tests
             }
             try
             {
-                Program.Main(new[] { dir });
+                Exception error = Record.Exception(() => Program.Main(new[] { dir }.Concat(arguments).ToArray()));
                 string ini = File.ReadAllText(dir + "MySQL Server 5.5/my.ini");
                 Assert.DoesNotContain("%BaseDir%", ini);
                 Assert.Contains("datadir=\"" + dir + "MySQL Server 5.5/data/\"", ini);
-                if (script == null)
+                string[] log = File.ReadAllLines(dir + "Install_log.txt");
+                if (error == null)
                 {
+                    Assert.EndsWith("安装成功！", log.Last());
                     using (MySqlConnection conn = new MySqlConnection(Server + "Database=yourDB;"))
                     {
                         conn.Open();
                         new MySqlCommand("select count(*) from t_image", conn).ExecuteScalar();
                     }
                 }
-                return File.ReadAllLines(dir + "Install_log.txt");
+                else
+                {
+                    Assert.IsType<MySqlException>(error);
+                    Assert.EndsWith("数据库创建失败！" + error.Message, log.Last());
+                }
+                return log;
             }
             finally
             {
@@ -85,16 +92,21 @@ namespace inserterDb.Tests
             string[] log = Install(null);
             Assert.InRange(IndexOf(log, "连接成功！"), 0, IndexOf(log, "数据库初始化完成！") - 1);
             Assert.InRange(IndexOf(log, "数据库初始化完成！"), 0, IndexOf(log, "数据库创建OK！") - 1);
-            Assert.EndsWith("安装成功！", log.Last());
         }
 
         [Fact]
-        public void AFailingScriptIsLoggedAndInstallStillEnds()
+        public void AFailingScriptIsLoggedAndFailsInstall()
         {
             string[] log = Install("this is not sql;");
-            Assert.Contains(log, line => line.Contains("数据库创建失败！"));
+            Assert.Contains(log, line => line.Contains("SQL syntax"));
             Assert.Equal(-1, IndexOf(log, "数据库创建OK！"));
-            Assert.EndsWith("安装成功！", log.Last());
+        }
+
+        [Fact]
+        public void TheRootPasswordComesFromTheSetup()
+        {
+            string[] log = Install(null, "not-the-root-password");
+            Assert.Contains(log, line => line.Contains("连接失败！"));
         }
     }
 }
