@@ -128,7 +128,7 @@ namespace inserterDb{
             try{
                 MySqlScript myscript = new MySqlScript(connect);
                 myscript.Query = script;
-                int iCount = myscript.Execute();
+                myscript.Execute();
                 Log("数据库初始化完成！");
 
                 // The name yourDB must match the database the script creates.
